@@ -22,6 +22,10 @@ namespace ECRService
     }
 
     // Minimal async device client base class. Implementations live in separate files (Tcp, Serial).
+    /// <summary>
+    /// DeviceManager relies on this contract. Connect throws when it fails, SendReceiveAsync may
+    /// return null or an empty array when nothing arrives, and it may throw DeviceNoAckException.
+    /// </summary>
     internal abstract class DeviceClient : IDeviceClient
     {
         public string Name => GetType().Name;

@@ -16,17 +16,6 @@ using System.Threading.Tasks;
 namespace ECRService
 {
     /// <summary>
-    /// DeviceManager relies on this contract. Connect throws when it fails, SendReceiveAsync may
-    /// return null or an empty array when nothing arrives, and it may throw DeviceNoAckException.
-    /// </summary>
-    internal abstract class DeviceClient
-    {
-        public abstract void Connect();
-        public abstract void Close();
-        public abstract Task<byte[]> SendReceiveAsync(byte[] request, int responseTimeoutMs, CancellationToken cancellationToken);
-    }
-
-    /// <summary>
     /// Wraps one DeviceClient. Call Start before sending, and call Stop or Dispose to end the
     /// background loops.
     /// </summary>

@@ -160,7 +160,7 @@ namespace ECRService
                                      _logger,
                                      usePreLength,
                                      _config.RawClientReceiveTimeoutMs,
-                                     false,
+                                     _config.EarlyAckForwarding,
                                      5);
 
                 _logger.Debug("Starting TCP server...");
