@@ -19,11 +19,12 @@ namespace ECRService.Tests
         private static readonly byte[] Request = FakeDevice.Frame(Payload);
         private static readonly byte[] Reply = FakeDevice.Answer(Payload);
 
-        private static string WriteConfig(string dir, int port, string settings)
+        private static string LogPath(string dir) => Path.Combine(dir, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log");
+
+        private static void WriteConfig(string dir, int port, string settings)
         {
             File.WriteAllText(Path.Combine(dir, "config.xml"),
                 $"<Config><FormatVersion>2.0</FormatVersion><ListeningPort>{port}</ListeningPort>{settings}</Config>");
-            return Path.Combine(dir, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log");
         }
 
         private static EcrService Start(int port, string settings)
@@ -85,12 +86,12 @@ namespace ECRService.Tests
         {
             using (var device = new FakeDevice())
             {
-                int ForwardedAcks(string log) => File.Exists(log) ? File.ReadLines(log).Count(l => l.Contains("Forwarded ACK(0x06) immediately")) : 0;
-                string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log");
+                var log = LogPath(AppDomain.CurrentDomain.BaseDirectory);
+                int ForwardedAcks() => File.Exists(log) ? File.ReadLines(log).Count(l => l.Contains("Forwarded ACK(0x06) immediately")) : 0;
 
                 foreach (var earlyAck in new[] { "<EarlyAckForwarding>true</EarlyAckForwarding>", "" })
                 {
-                    var before = ForwardedAcks(logPath);
+                    var before = ForwardedAcks();
                     var port = FakeDevice.FreePort();
                     var service = Start(port, "<ClientFraming>eot</ClientFraming>" + earlyAck + TcpConnection(device.Port));
                     try
@@ -106,7 +107,7 @@ namespace ECRService.Tests
                     {
                         service.StopAsConsole();
                     }
-                    Assert.Equal(earlyAck == "" ? before : before + 1, ForwardedAcks(logPath));
+                    Assert.Equal(earlyAck == "" ? before : before + 1, ForwardedAcks());
                 }
             }
         }
@@ -166,7 +167,8 @@ namespace ECRService.Tests
                 var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ecr-" + Guid.NewGuid().ToString("N"))).FullName;
                 File.Copy(typeof(EcrService).Assembly.Location, Path.Combine(dir, "ECRService.exe"));
                 var port = FakeDevice.FreePort();
-                var log = WriteConfig(dir, port, TcpConnection(device.Port));
+                WriteConfig(dir, port, TcpConnection(device.Port));
+                var log = LogPath(dir);
                 var lockFile = Path.Combine(dir, "ecr.lock");
 
                 Process.Start("mono-service", $"-l:{lockFile} -d:{dir} {Path.Combine(dir, "ECRService.exe")}").WaitForExit();
