@@ -134,6 +134,9 @@ namespace ECRService
 
                             if (requestData.Length == 0)
                             {
+                                // DataAvailable stays false after the client closes; a readable socket with nothing to read has been closed.
+                                if (tcp.Client.Poll(0, SelectMode.SelectRead) && tcp.Available == 0)
+                                    break; // client closed
                                 _logger?.Trace($"TcpServer: No data yet from {clientEp} (raw mode) — keeping connection open.");
                                 // short idle to avoid busy loop
                                 await Task.Delay(10, cancellationToken).ConfigureAwait(false);

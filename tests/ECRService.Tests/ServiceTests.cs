@@ -21,6 +21,13 @@ namespace ECRService.Tests
 
         private static string LogPath(string dir) => Path.Combine(dir, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log");
 
+        // Shares the file with the service's logger, which may be writing to it.
+        private static string ReadLog(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         private static void WriteConfig(string dir, int port, string settings)
         {
             File.WriteAllText(Path.Combine(dir, "config.xml"),
@@ -96,12 +103,17 @@ namespace ECRService.Tests
                     var service = Start(port, "<ClientFraming>eot</ClientFraming>" + earlyAck + TcpConnection(device.Port));
                     try
                     {
+                        string disconnected;
                         using (var client = new TcpClient("127.0.0.1", port))
                         {
+                            disconnected = $"Client {client.Client.LocalEndPoint} disconnected.";
                             var stream = client.GetStream();
                             stream.Write(Request, 0, Request.Length);
                             Assert.Equal(Reply, FakeDevice.ReadExact(stream, Reply.Length));
                         }
+                        // The handler must let the closed client go while the service still runs.
+                        for (int i = 0; i < 30 && !ReadLog(log).Contains(disconnected); i++) Thread.Sleep(100);
+                        Assert.Contains(disconnected, ReadLog(log));
                     }
                     finally
                     {
