@@ -22,7 +22,7 @@ namespace ECRService.Tests
             logger.Trace("trace line");
             logger.Info("info line");
 
-            var text = File.ReadAllText(Path.Combine(dir, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log"));
+            var text = File.ReadAllText(ServiceTests.LogPath(dir));
             Assert.Equal((debugWritten, traceWritten, true), (text.Contains("[DBG] debug line"), text.Contains("[TRC] trace line"), text.Contains("[INF] info line")));
         }
 

@@ -19,7 +19,7 @@ namespace ECRService.Tests
         private static readonly byte[] Request = FakeDevice.Frame(Payload);
         private static readonly byte[] Reply = FakeDevice.Answer(Payload);
 
-        private static string LogPath(string dir) => Path.Combine(dir, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log");
+        internal static string LogPath(string dir) => Path.Combine(dir, "logs", $"ecrservice-{DateTime.Now:yyyyMMdd}.log");
 
         // Shares the file with the service's logger, which may be writing to it.
         private static string ReadLog(string path)
