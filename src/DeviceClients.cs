@@ -151,8 +151,12 @@ namespace ECRService
         /// </summary>
         private void MarkConnectionLost()
         {
-            if (!_connected) return;
-            _connected = false;
+            // Tested and cleared under the lock, so two concurrent failures replace the signal once.
+            lock (this)
+            {
+                if (!_connected) return;
+                _connected = false;
+            }
             _logger?.Info("DeviceManager: Connection lost. Scheduling reconnect...");
             // stop current keepalive loop; new loop will be started when connect succeeds
             try { StopKeepAliveLoop(); } catch { }
@@ -240,7 +244,8 @@ namespace ECRService
 
         /// <summary>
         /// Returns the device reply, or the single byte 0x15 on timeout, missing reply, no ACK or
-        /// command mismatch. Each of those cases closes the client and schedules a reconnect.
+        /// command mismatch. Each of those cases closes the client and schedules a reconnect, except
+        /// a timeout before the send lock is held, which leaves the link to the lock's holder.
         /// Caller cancellation during I/O and other I/O errors are rethrown instead.
         /// </summary>
         public async Task<byte[]> SendRequestAsync(byte[] request, int responseTimeoutMs, CancellationToken cancellationToken)
@@ -270,10 +275,10 @@ namespace ECRService
                 _logger?.Debug("DeviceManager: Device already marked connected - will attempt to acquire send lock.");
             }
 
-            // Whichever task finishes first decides the outcome. A completed or cancelled
-            // connection signal both count as finished here.
+            // Whichever task finishes first decides the outcome. A connection signal cancelled by
+            // Stop is answered like a timeout.
             var connTaskFinished = await Task.WhenAny(connectedTask, connTimeoutTask).ConfigureAwait(false);
-            if (connTaskFinished != connectedTask)
+            if (connTaskFinished != connectedTask || connectedTask.IsCanceled)
             {
                 _logger?.Info("DeviceManager: Timeout waiting for device connection before send. Returning NAK and scheduling reconnect.");
                 try { _client.Close(); } catch { }
@@ -285,9 +290,8 @@ namespace ECRService
             var waitLockTimeoutMs = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
             if (waitLockTimeoutMs <= 0)
             {
-                _logger?.Info("DeviceManager: No time left to acquire send lock after waiting for connection. Returning NAK and scheduling reconnect.");
-                try { _client.Close(); } catch { }
-                MarkConnectionLost();
+                // The link may be serving another exchange, so it is left open.
+                _logger?.Info("DeviceManager: No time left to acquire send lock after waiting for connection. Returning NAK.");
                 return new byte[] { 0x15 };
             }
 
@@ -300,9 +304,8 @@ namespace ECRService
             {
                 // The pending wait may still acquire the lock later; give it back when it does
                 _ = waitLockTask.ContinueWith(t => { try { _singleAccess.Release(); } catch { } }, TaskContinuationOptions.OnlyOnRanToCompletion);
-                _logger?.Info("DeviceManager: Timeout waiting to acquire device send lock. Returning NAK and scheduling reconnect.");
-                try { _client.Close(); } catch { }
-                MarkConnectionLost();
+                // The lock holder's exchange is still on the link, so it is left open.
+                _logger?.Info("DeviceManager: Timeout waiting to acquire device send lock. Returning NAK.");
                 return new byte[] { 0x15 };
             }
 

@@ -117,7 +117,7 @@ namespace ECRService
                             // at 115200, while "COM3" keeps the default 9600.
                             var parts = conn.Path.Split(new[] { ':' }, 2);
                             portName = parts[0];
-                            if (parts.Length > 1) int.TryParse(parts[1], out baud);
+                            if (parts.Length > 1 && int.TryParse(parts[1], out var parsedBaud)) baud = parsedBaud;
                         }
                         _logger.Info($"Using serial device from connection Id={conn.Id} on {portName}@{baud}");
                         deviceClient = new SerialDeviceClient(portName, baud, _logger);

@@ -49,8 +49,9 @@ namespace ECRService
             {
                 _logger?.Debug($"TcpDeviceClient: Connecting to {_host}:{_port}...");
                 // Any previous connection is closed first, so a repeated Connect acts as a
-                // reconnect.
+                // reconnect; its stream is dropped, so a failed Connect leaves none behind.
                 try { _stream?.Close(); _tcp?.Close(); } catch { }
+                _stream = null;
                 _tcp = new TcpClient();
                 _tcp.Connect(_host, _port);
                 _stream = _tcp.GetStream();

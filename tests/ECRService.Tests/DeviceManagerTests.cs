@@ -47,5 +47,22 @@ namespace ECRService.Tests
                 manager.Stop();
             }
         }
+
+        [Fact]
+        public async Task RequestThatCannotGetTheLinkInTimeLeavesTheExchangeInFlightAlone()
+        {
+            using (var device = new FakeDevice())
+            using (var manager = new DeviceManager(new TcpDeviceClient("127.0.0.1", device.Port), null, 100))
+            {
+                var onTheLink = new TaskCompletionSource<bool>();
+                device.Reply = payload => { onTheLink.TrySetResult(true); Thread.Sleep(500); return FakeDevice.Answer(payload); };
+                manager.Start();
+                var inFlight = Send(manager);
+                await onTheLink.Task;
+                Assert.Equal(Nak, await Send(manager, 100));
+                Assert.Equal(FakeDevice.Answer(Payload), await inFlight);
+                manager.Stop();
+            }
+        }
     }
 }
