@@ -40,7 +40,7 @@ namespace ECRService
         /// Never empty after Load, because a single fallback connection is added when the file
         /// lists none.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<Connection> Connections { get; private set; }
+        public IReadOnlyList<Connection> Connections { get; private set; }
 
         // How many days to keep log files (files older than this will be deleted). Default = 30
         public int DaysToKeepLogs { get; private set; }
@@ -80,20 +80,20 @@ namespace ECRService
                 ClientFraming = (string)doc.Element("ClientFraming") ?? "length",
                 RawClientReceiveTimeoutMs = (int?)doc.Element("RawClientReceiveTimeoutMs") ?? 100,
                 LogLevel = (string)doc.Element("LogLevel") ?? "DEBUG",
-                FormatVersion = (string)doc.Element("FormatVersion") ?? null,
+                FormatVersion = (string)doc.Element("FormatVersion"),
                 DaysToKeepLogs = (int?)doc.Element("DaysToKeepLogs") ?? 30,
                 EarlyAckForwarding = (bool?)doc.Element("EarlyAckForwarding") ?? false
             };
 
-                // If FormatVersion is specified, require exactly '2.0'. If null, allow for backwards compatibility.
-                    if (cfg.FormatVersion != null)
+            // If FormatVersion is specified, require exactly '2.0'. If null, allow for backwards compatibility.
+            if (cfg.FormatVersion != null)
+            {
+                // The comparison is exact and ordinal, so "2" or "2.00" is rejected as well.
+                if (cfg.FormatVersion != "2.0")
                 {
-                    // The comparison is exact and ordinal, so "2" or "2.00" is rejected as well.
-                    if (cfg.FormatVersion != "2.0")
-                    {
-                        throw new System.NotSupportedException($"Unsupported config format version: '{cfg.FormatVersion}'. Expected: '2.0'.");
-                    }
+                    throw new NotSupportedException($"Unsupported config format version: '{cfg.FormatVersion}'. Expected: '2.0'.");
                 }
+            }
 
             // Prefer ListeningPort element but keep backwards compatibility with ServerPort
             cfg.ListeningPort = (int?)doc.Element("ListeningPort") ?? (int?)doc.Element("ServerPort") ?? 2000;

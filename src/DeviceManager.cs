@@ -117,7 +117,7 @@ namespace ECRService
                 try
                 {
                     _logger?.Debug("DeviceManager: Attempting to connect to device...");
-                    _client!.Connect();
+                    _client.Connect();
                     _connected = true;
                     _logger?.Info("DeviceManager: Connected to device.");
                     _connectedTcs.TrySetResult(true);
@@ -221,7 +221,7 @@ namespace ECRService
                         _logger?.Debug("DeviceManager: Sending keepalive to device.");
                         // The reply's content is not checked. Only an exception counts as a
                         // failure, while a null or empty reply is just logged.
-                        var resp = await _client!.SendReceiveAsync(_keepAliveRequest, _keepAliveTimeoutMs, token).ConfigureAwait(false);
+                        var resp = await _client.SendReceiveAsync(_keepAliveRequest, _keepAliveTimeoutMs, token).ConfigureAwait(false);
                         _logger?.Debug($"DeviceManager: Keepalive response length={resp?.Length ?? 0}");
                     }
                     finally
@@ -311,7 +311,6 @@ namespace ECRService
 
             // The semaphore is held from here on, so the finally block releases it on every path
             // out, including the early 0x15 returns and rethrows.
-            bool lockAcquired = true;
             try
             {
                 _logger?.Info("[Server -> Device] To device: " + ToHex(request));
@@ -379,8 +378,8 @@ namespace ECRService
                         return new byte[] { 0x15 };
                     }
 
-                    _logger?.Info("[Device -> Server] From device: " + ToHex(result!));
-                    _logger?.Debug($"DeviceManager: Received response ({(result == null ? 0 : result.Length)} bytes) from device.");
+                    _logger?.Info("[Device -> Server] From device: " + ToHex(result));
+                    _logger?.Debug($"DeviceManager: Received response ({result.Length} bytes) from device.");
                     return result;
                 }
                 catch (DeviceNoAckException)
@@ -406,11 +405,8 @@ namespace ECRService
             }
             finally
             {
-                if (lockAcquired)
-                {
-                    try { _singleAccess.Release(); } catch { }
-                    _logger?.Debug("DeviceManager: Released single-access semaphore.");
-                }
+                try { _singleAccess.Release(); } catch { }
+                _logger?.Debug("DeviceManager: Released single-access semaphore.");
             }
         }
 
@@ -435,7 +431,7 @@ namespace ECRService
         private static string ToHex(byte[]? data)
         {
             if (data == null || data.Length == 0) return "<empty>";
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             for (int i = 0; i < data.Length; i++)
             {
                 sb.AppendFormat("{0:x2}", data[i]);

@@ -106,7 +106,7 @@ namespace ECRService
                     await localStream.WriteAsync(request, 0, request.Length, cancellationToken).ConfigureAwait(false);
                     await localStream.FlushAsync(cancellationToken).ConfigureAwait(false);
 
-                    var result = new System.Collections.Generic.List<byte>();
+                    var result = new List<byte>();
 
                     // Initialize a deadline for the overall wait (protects against hangs)
                     var deadline = DateTime.UtcNow + TimeSpan.FromMilliseconds(Math.Max(100, responseTimeoutMs));
@@ -138,7 +138,7 @@ namespace ECRService
                                 int r = await readTask.ConfigureAwait(false);
                                 // A zero-byte read means the device closed the connection; this
                                 // IOException becomes DeviceNoAckException in the outer catch.
-                                if (r == 0) throw new System.IO.IOException("Stream closed by remote");
+                                if (r == 0) throw new IOException("Stream closed by remote");
                                 readTotal += r;
                             }
                             else
@@ -172,7 +172,7 @@ namespace ECRService
                             // Use ReadNextByteAsync which itself respects deadline
                             read = await ReadNextByteAsync(one).ConfigureAwait(false);
                         }
-                        catch (System.ObjectDisposedException)
+                        catch (ObjectDisposedException)
                         {
                             _logger?.Info("TcpDeviceClient: Stream disposed while waiting for response.");
                             throw new DeviceNoAckException("Stream disposed while waiting for response.");

@@ -288,7 +288,6 @@ namespace ECRService
             var buffer = new byte[1024];
 
             var watch = Stopwatch.StartNew();
-            watch.Restart();
 
             bool started = false;
             var initialDeadline = DateTime.UtcNow + TimeSpan.FromMilliseconds(inactivityTimeoutMs); // short initial window
