@@ -153,12 +153,12 @@ namespace ECRService
                 _logger.Info("Device manager started.");
 
                 // Determine client framing mode
-                bool usePreLength = string.Equals(_config.ClientFraming, "length", StringComparison.OrdinalIgnoreCase);
+                bool useLengthPrefix = string.Equals(_config.ClientFraming, "length", StringComparison.OrdinalIgnoreCase);
 
                 _tcpServer = new TcpServer(_config.ListeningPort, _deviceManager,
                                      _config.DeviceResponseTimeoutMs,
                                      _logger,
-                                     usePreLength,
+                                     useLengthPrefix,
                                      _config.RawClientReceiveTimeoutMs,
                                      _config.EarlyAckForwarding,
                                      5);

@@ -284,7 +284,7 @@ namespace ECRService
         // the initial wait so the caller can keep the connection open and retry.
         private async Task<byte[]> ReadRawMessageAsync(NetworkStream stream, int inactivityTimeoutMs, CancellationToken token)
         {
-            var ms = new List<byte>();
+            var received = new List<byte>();
             var buffer = new byte[1024];
 
             var watch = Stopwatch.StartNew();
@@ -299,7 +299,7 @@ namespace ECRService
                 {
                     var r = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false);
                     if (r == 0) return null; // remote closed
-                    for (int i = 0; i < r; i++) ms.Add(buffer[i]);
+                    for (int i = 0; i < r; i++) received.Add(buffer[i]);
                     started = true;
                     watch.Restart(); // reset inactivity timer on incoming data
                     // loop immediately to pick up more bytes without delay
@@ -334,7 +334,7 @@ namespace ECRService
                 }
             }
 
-            return ms.ToArray();
+            return received.ToArray();
         }
 
         private static string ToHexPreview(byte[] data, int maxBytes)
